@@ -33,8 +33,7 @@ internal static class Launcher
         try
         {
             // Only an exact first argument triggers uninstall; any other arguments are ignored.
-            var uninstall = args.Length > 0 && args[0] == "--desinstaller";
-            if (uninstall) { Uninstall(); return; }
+            if (args.Length > 0 && args[0] == "--desinstaller") { Uninstall(); return; }
 
             var firstInstall = Install();
             var index = Extract();
